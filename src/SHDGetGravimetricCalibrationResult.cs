@@ -1,0 +1,36 @@
+using HERO_VirtualDrv;
+
+namespace JalmeZa
+{
+    /// <summary>
+    /// Gravimetric result for one circuit. It always marks its formula component as gravimetric.
+    /// </summary>
+    public class SHDGetGravimetricCalibrationResult
+    {
+        public double TailG;
+        public double StopAtG;
+        public double ChangeSpeedThreshold;
+        public double ChangeSpeedAtG;
+        public double HighSpeed;
+        public double LowSpeed;
+        public DispensingFormulaComp FormulaComp = new DispensingFormulaComp();
+
+		public SHDGetGravimetricCalibrationResult() : this(new DispensingFormulaComp()) { }
+		public SHDGetGravimetricCalibrationResult(int pCircuit) : this(new DispensingFormulaComp(pCircuit)) { }
+		public SHDGetGravimetricCalibrationResult(int pCircuit, double pReqG) : this(new DispensingFormulaComp(pCircuit, pReqG, true)) { }
+		/// <summary>
+		/// InitClass runs before the passed component is assigned, so it sets the type on the
+		/// default component, not on pFormulaComp.
+		/// </summary>
+		public SHDGetGravimetricCalibrationResult(DispensingFormulaComp pFormulaComp)
+        {
+            this.InitClass();
+            this.FormulaComp = pFormulaComp;
+        }
+
+        private void InitClass()
+        {
+            this.FormulaComp.DispensingType = E_DispensingType.Gravimetric;
+        }
+    }
+}

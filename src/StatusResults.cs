@@ -1,0 +1,161 @@
+using System;
+#if (USEWindowsForms)
+using System.Windows.Forms;
+#endif
+using System.Text;
+using System.Runtime.InteropServices;
+
+using HERO_VirtualDrv;
+
+namespace JalmeZa
+{
+    #region Enum declarations
+
+    public enum E_SMSPStatus
+    {
+        InitCPU = 0x0,
+        StandBy = 0x01,
+        GravimetricDosing = 0x02,
+        VolumetricDosing = 0x03,
+        ElevatorMoving = 0x04,
+        TareInProgress = 0x05,
+        RestoreInProgress = 0x80,
+        ErrorStatus = 0xee,
+    }
+    public enum E_SMSPStdNackErrorCodes
+    {
+        STDBufferRecBusy = 0x30,
+        STDSlaveBusy = 0x31,
+        STDUnknownCmd = 0x32,
+        STDNotValidArg = 0x33,
+        STDCmdNotExecutable = 0x34,
+        STDPackError = 0x35,
+        STDFree6 = 0x36,
+        STDFree7 = 0x37,
+        STDFree8 = 0x38,
+        STDFree9 = 0x39,
+
+        STDPackNotEqualToSentMessage = 0xFF  //risposta non corrispondente
+    }
+    public enum E_SMSPP1InputFlags
+    {
+        ScaleErrorInternalFlag = 0,
+        ExpBit1 = 1,
+        ExpBit2 = 2,
+        InverterOk = 3,
+        SensorElevatorUp = 4,
+        SensorElevetorDown = 5,
+        SensorCan = 6, //0=can absent 1=can present
+        PressureOk = 7// 0=pressure not ok ; 1 = pressure ok
+    }
+
+    public enum E_SMSPHc244InputFlags
+    {
+        AgitatorGroup1 = 0,
+        AgitatorGroup2 = 1,
+        AgitatorGroup3 = 2,
+        FuseF2F3Ok = 3,
+        EVPres = 4,
+        BtnElevatorUp = 5,
+        BtnElevatorDown = 6,
+        AuxIn3 = 7
+    }
+
+    public enum E_SMSPAlarmFlags
+    {
+        EEPROM = 0,
+        TimeOutScale,
+        TimeOutEncoder,
+        TimeOutElevatorUp,
+        TimeOutElevatorDown,
+        TimeOutWeightIncrement,
+        FuseOnCPU,
+        OverFlowScale,
+        FuseAgitationGroup1,
+        FuseAgitationGroup2,
+        FuseAgitationGroup3,
+        TareScaleTimeOut,
+        PressureSensor,
+        SetupNotSent,
+        Inverter,
+        CupCanSensor
+    }
+
+    public enum E_SMSPMixerNackErrorCodes
+    {
+        UnknownCmd = 0x50,
+        EEPromError = 0x51,
+        SetupCmdNotSet = 0x52,
+        DispenseTypeNotSet = 0x53,
+        NotValidArg = 0x54,
+        SlaveBusy = 0x55,
+        CmdNotExecutable = 0x56,
+        PackNotEqualToSentMessage = 0xFF  //risposta non corrispondente
+    }
+
+    public enum E_SMSPScales
+    {
+        Gibertini5 = 0x05,
+        Gibertini6,
+        Mettler
+    }
+
+    #endregion
+
+    #region Status
+
+    [Guid("DAA4696a-43c3-4bc5-BC4B-E474F4C3C83f")]
+    public interface ComSHDGetStatusInterface
+    {
+        bool CmdExecuted { get; }
+
+        string stCmd { get; }
+
+        E_MessageResult eResult { get; }
+
+        E_SMSPMixerNackErrorCodes NACKErrorCode { get; }
+
+        Exception RunTimeException { get; }
+
+        bool InDemoMode { get; }
+
+        string StatusDescription();
+
+        string AlarmDescription();
+
+        bool GetAlarmFlag(E_SMSPAlarmFlags pIndex);
+
+        bool SetupNotSent
+        {
+            get;
+        }
+
+        int Status {  get; }
+
+        E_SMSPStatus StatusEnum {  get; }
+
+        int AlarmFlags { get; }
+        
+        double Weight { get;  }
+
+        int Encoder { get; }
+
+        byte P1InputFlags { get; }
+
+        byte Hc244InputFlags { get; }
+
+        SPMessage ScaleImage { get; }
+
+        bool[] AlarmFlag { get; }
+
+        bool[] P1InputFlag {  get; }
+
+        bool[] Hc244ImputFlag { get; }
+
+        bool CanSensor { get; }
+
+        bool CupSensor { get; }
+
+    }
+    #endregion
+}
