@@ -5,8 +5,8 @@ using System.Text;
 using System.Threading;
 using System.Runtime.InteropServices;
  
-using ALNONOR_VirtualDrv;
-using ALNONOR_UnitText;
+using HERO_VirtualDrv;
+using HERO_UnitText;
 using System.Windows.Forms;
 #endregion
 

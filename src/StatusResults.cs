@@ -100,6 +100,34 @@ namespace JalmeZa
         Mettler
     }
 
+    /// <summary>
+    /// Alarms the dispenser tests, each the E_SMSPAlarmFlags bit of the same meaning
+    /// </summary>
+    public enum E_SMSPAlarmIndex
+    {
+        ScaleCommunication = E_SMSPAlarmFlags.TimeOutScale,
+        ScaleError = E_SMSPAlarmFlags.OverFlowScale,
+        CupNotPresent = E_SMSPAlarmFlags.CupCanSensor,
+        CanisterNotPresent = E_SMSPAlarmFlags.CupCanSensor,
+        ElevatorNotMoving = E_SMSPAlarmFlags.TimeOutElevatorUp,
+        TareExceeded = E_SMSPAlarmFlags.TareScaleTimeOut,
+        TimeExceeded = E_SMSPAlarmFlags.TimeOutEncoder,
+        TankEmpty = E_SMSPAlarmFlags.TimeOutWeightIncrement,
+        VacuumTransducer = E_SMSPAlarmFlags.PressureSensor,
+        // The board has no bit of its own for these two
+        TankLowLevel = E_SMSPAlarmFlags.TimeOutWeightIncrement,
+        CollectorAlarm = E_SMSPAlarmFlags.PressureSensor
+    }
+
+    /// <summary>
+    /// Elevator movement, the byte the L command sends
+    /// </summary>
+    public enum E_SMSPLiftArg : byte
+    {
+        Up = 1,
+        Down = 2
+    }
+
     #endregion
 
     #region Status
@@ -156,6 +184,113 @@ namespace JalmeZa
 
         bool CupSensor { get; }
 
+    }
+    
+
+    /// <summary>
+    /// Status reply; the flag arrays are computed from the reply fields
+    /// </summary>
+    [ClassInterface(ClassInterfaceType.None)]
+    [ComDefaultInterface(typeof(ComSHDGetStatusInterface))]
+    [Guid("1D53A3E8-E51A-C053-994E-E72AD8201938")]
+    public class SHDGetStatusResult : SHDCmdResult, ComSHDGetStatusInterface
+    {
+        private bool? _CanSensor;
+        private bool? _CupSensor;
+        private SPMessage _ScaleImage = new SPMessage("");
+
+        public int Status { get; set; }
+
+        public E_SMSPStatus StatusEnum
+        {
+            get { return (E_SMSPStatus)Status; }
+            set { Status = (int)value; }
+        }
+
+        public int AlarmFlags { get; set; }
+        public double Weight { get; set; }
+        public int Encoder { get; set; }
+        public byte P1InputFlags { get; set; }
+        public byte Hc244InputFlags { get; set; }
+
+        public SPMessage ScaleImage
+        {
+            get { return _ScaleImage; }
+        }
+
+        /// <summary>
+        /// 16 flags in E_SMSPAlarmFlags order
+        /// </summary>
+        public bool[] AlarmFlag
+        {
+            get { return Conversion.IntToBoolBitArray(AlarmFlags, 16); }
+        }
+
+        /// <summary>
+        /// 8 flags in E_SMSPP1InputFlags order
+        /// </summary>
+        public bool[] P1InputFlag
+        {
+            get { return Conversion.ByteToBoolBitArray(P1InputFlags); }
+        }
+
+        /// <summary>
+        /// 8 flags in E_SMSPHc244InputFlags order
+        /// </summary>
+        public bool[] Hc244ImputFlag
+        {
+            get { return Conversion.ByteToBoolBitArray(Hc244InputFlags); }
+        }
+
+        public bool SetupNotSent
+        {
+            get { return GetAlarmFlag(E_SMSPAlarmFlags.SetupNotSent); }
+        }
+
+        /// <summary>
+        /// From the P1 can sensor bit, unless set
+        /// </summary>
+        public bool CanSensor
+        {
+            get { return _CanSensor ?? P1InputFlag[(int)E_SMSPP1InputFlags.SensorCan]; }
+            set { _CanSensor = value; }
+        }
+
+        /// <summary>
+        /// Present while the cup/can sensor alarm is off, unless set
+        /// </summary>
+        public bool CupSensor
+        {
+            get { return _CupSensor ?? !GetAlarmFlag(E_SMSPAlarmFlags.CupCanSensor); }
+            set { _CupSensor = value; }
+        }
+
+        public bool GetAlarmFlag(E_SMSPAlarmFlags pIndex)
+        {
+            return AlarmFlag[(int)pIndex];
+        }
+
+        public string StatusDescription()
+        {
+            if (Enum.IsDefined(typeof(E_SMSPStatus), Status)) return StatusEnum.ToString();
+            return "Unknown 0x" + Status.ToString("X2");
+        }
+
+        /// <summary>
+        /// Names of the alarms set, comma separated; "" without alarms
+        /// </summary>
+        public string AlarmDescription()
+        {
+            StringBuilder text = new StringBuilder();
+            bool[] flags = AlarmFlag;
+            for (int i = 0; i < flags.Length; i++)
+            {
+                if (!flags[i]) continue;
+                if (text.Length > 0) text.Append(", ");
+                text.Append(((E_SMSPAlarmFlags)i).ToString());
+            }
+            return text.ToString();
+        }
     }
     #endregion
 }
