@@ -154,9 +154,7 @@ namespace JalmeZa
                             for(int j=lList.Count-1;j>=0;j--){
                                 if (this[lList[j]].FormulaComp.IsMultiCanister)
                                 {
-                                    // Compares against the stored run's CanisterList, not the
-                                    // formula component's list.
-                                    if (i2 > this[lList[j]].CanisterList.Count) 
+                                    if (i2 > this[lList[j]].FormulaComp.CanisterList.Count) 
                                     { i1 = j;
                                         break;
                                     }

@@ -489,9 +489,9 @@ namespace JalmeZa
 						{
 							if (drvToUse.DemoMode)
 							{
-								// In demo mode the weight is made up from the expected ml, not
-								// from the grams.
-								steadyWeight.Weight = pData.ExpML * shootsNr;
+								// In demo mode the weight is made up from the expected ml, in
+								// grams.
+								steadyWeight.Weight = pData.ExpML * pData.SW * shootsNr;
 							}
 							// DetG is the weight per shot. For example, 2.4 g over 3 shots at SW
 							// 1.2 gives 0.8 g and about 0.67 ml.

@@ -18,14 +18,10 @@ namespace JalmeZa
 		public SHDGetGravimetricCalibrationResult() : this(new DispensingFormulaComp()) { }
 		public SHDGetGravimetricCalibrationResult(int pCircuit) : this(new DispensingFormulaComp(pCircuit)) { }
 		public SHDGetGravimetricCalibrationResult(int pCircuit, double pReqG) : this(new DispensingFormulaComp(pCircuit, pReqG, true)) { }
-		/// <summary>
-		/// InitClass runs before the passed component is assigned, so it sets the type on the
-		/// default component, not on pFormulaComp.
-		/// </summary>
 		public SHDGetGravimetricCalibrationResult(DispensingFormulaComp pFormulaComp)
         {
-            this.InitClass();
             this.FormulaComp = pFormulaComp;
+            this.InitClass();
         }
 
         private void InitClass()
