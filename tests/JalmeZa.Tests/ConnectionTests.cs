@@ -36,8 +36,11 @@ namespace JalmeZa.Tests
                 Assert.False(other.OpenConnection(6, false));
                 Assert.Equal(E_DispenserMode.Undefined, other.Mode);
 
+                bool connected = false;
+                rig.Drv.SlaveConnectionChanged += (s, e) => connected = e.SlaveConnected;
                 Assert.True(rig.Drv.OpenConnectionWithAutodetect(3, false));
                 Assert.Equal(Rig.Port, rig.Drv.ComPortNumber);
+                Assert.True(connected);
             }
         }
 

@@ -167,5 +167,22 @@ namespace JalmeZa.Tests
                 Assert.Contains("<InternalCurrentLevel>90</InternalCurrentLevel>", File.ReadAllText(Path.Combine(rig.Drv.DataPath, "Canisters.xml")));
             }
         }
+
+        [Fact]
+        public void DemoModeDispensesEveryFormulaType()
+        {
+            SHDDispenser drv = new SHDDispenser();
+            drv.DataPath = Path.Combine(Path.GetTempPath(), "JalmeZaTests", Guid.NewGuid().ToString());
+            drv.Settings.ScaleEnable = true;
+            Assert.True(drv.OpenConnection(0, true));
+            Assert.True(drv.ChangeMode(E_DispenserMode.ReadyToDispense));
+            foreach (E_DispensingType type in new[] { E_DispensingType.Volumetric, E_DispensingType.Gravimetric, E_DispensingType.Combined })
+            {
+                DispensingFormulaReport report = drv.DispenseFormula(Rig.Formula(type, Comp(1, 50, true), Comp(2, 5, true)));
+                Assert.Equal(E_DispenseResult.Ok, report.eResult);
+                Assert.Equal(50, report[0].DispG, 1);
+                Assert.Equal(5, report[1].DispG, 1);
+            }
+        }
     }
 }
