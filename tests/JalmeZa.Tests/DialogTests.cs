@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using HERO_VirtualDrv;
@@ -90,12 +89,9 @@ namespace JalmeZa.Tests
         {
             using (Rig rig = new Rig(false))
             {
-                Directory.CreateDirectory(rig.Drv.DataPath);
-                File.WriteAllText(Path.Combine(rig.Drv.DataPath, "Canisters.xml"),
-                    "<Canisters><Canister><Circuit>3</Circuit><Settings><IsExternal>true</IsExternal><ExtData><AgitationGroup>1</AgitationGroup>" +
+                rig.OpenWithCanisters("<Canister><Circuit>3</Circuit><Settings><IsExternal>true</IsExternal><ExtData><AgitationGroup>1</AgitationGroup>" +
                     "<InternalCapacity>100</InternalCapacity><InternalCurrentLevel>50</InternalCurrentLevel><PumpMlPerSec>25</PumpMlPerSec>" +
-                    "</ExtData></Settings><Association><ColorantCode>Y2</ColorantCode></Association></Canister></Canisters>");
-                Assert.True(rig.Drv.OpenConnection(Rig.Port, false));
+                    "</ExtData></Settings><Association><ColorantCode>Y2</ColorantCode></Association></Canister>");
                 string title = null;
                 object[] row = null;
                 OnShown<frmExtRefilling>(f =>

@@ -141,14 +141,11 @@ namespace JalmeZa.Tests
         {
             using (Rig rig = new Rig(false))
             {
-                Directory.CreateDirectory(rig.Drv.DataPath);
-                File.WriteAllText(Path.Combine(rig.Drv.DataPath, "Canisters.xml"),
-                    "<Canisters><Canister><Circuit>1</Circuit><Settings><IsExternal>true</IsExternal><ExtData>" +
+                rig.Drv.ManageCanisters = true;
+                rig.OpenWithCanisters("<Canister><Circuit>1</Circuit><Settings><IsExternal>true</IsExternal><ExtData>" +
                     "<AgitationGroup>2</AgitationGroup><InternalCapacity>100</InternalCapacity><InternalCurrentLevel>40</InternalCurrentLevel>" +
                     "<PumpMlPerSec>30</PumpMlPerSec></ExtData></Settings><Association><ColorantCode>K1</ColorantCode></Association></Canister>" +
-                    "<Canister><Circuit>2</Circuit></Canister></Canisters>");
-                rig.Drv.ManageCanisters = true;
-                Assert.True(rig.Drv.OpenConnection(Rig.Port, false));
+                    "<Canister><Circuit>2</Circuit></Canister>");
                 int asked = 0;
                 rig.Drv.ConfirmRequest += (s, e) => asked++;
 

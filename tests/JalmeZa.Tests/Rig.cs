@@ -31,6 +31,14 @@ namespace JalmeZa.Tests
             if (pOpen) Assert.True(Drv.OpenConnection(Port, false));
         }
 
+        /// <summary>Opens with these canisters in the canister file</summary>
+        public void OpenWithCanisters(string pCanisters)
+        {
+            Directory.CreateDirectory(Drv.DataPath);
+            File.WriteAllText(Path.Combine(Drv.DataPath, "Canisters.xml"), "<Canisters>" + pCanisters + "</Canisters>");
+            Assert.True(Drv.OpenConnection(Port, false));
+        }
+
         /// <summary>Commands the board received with this letter, data as hex</summary>
         public string[] Received(char pCmd)
         {
