@@ -107,12 +107,10 @@ namespace HERO_VirtualDrv
 
     public class DispenserModeChangedEventArgs : EventArgs
     {
-        public DispenserModeChangedEventArgs(E_DispenserMode pOldMode, E_DispenserMode pNewMode)
+        public DispenserModeChangedEventArgs(E_DispenserMode pNewMode)
         {
-            OldMode = pOldMode;
             NewMode = pNewMode;
         }
-        public E_DispenserMode OldMode { get; private set; }
         public E_DispenserMode NewMode { get; private set; }
     }
 

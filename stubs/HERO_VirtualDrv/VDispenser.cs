@@ -97,7 +97,7 @@ namespace HERO_VirtualDrv
             get { return E_DispensingType.Volumetric; }
         }
         public abstract SPDiagnostic CommunicationDiagnostic { get; }
-        public virtual bool DemoMode { get; set; }
+        public abstract bool DemoMode { get; set; }
         #endregion
 
         #region Methods
@@ -127,10 +127,7 @@ namespace HERO_VirtualDrv
         /// Hook of the host's multi-canister planning: a dispenser may choose the canisters of
         /// component pIndex itself
         /// </summary>
-        public virtual bool DispenserMultiCanisterCustomOptimization(VDispenser pDrv, DispensingFormula pFormula, int pIndex, ref int pFavoriteCircuit, List<int> pAvailableCanisters)
-        {
-            return false;
-        }
+        public abstract bool DispenserMultiCanisterCustomOptimization(VDispenser pDrv, DispensingFormula pFormula, int pIndex, ref int pFavoriteCircuit, List<int> pAvailableCanisters);
 
         /// <summary>
         /// The dispenser applies the new mode; true when it is in the requested mode
@@ -139,7 +136,7 @@ namespace HERO_VirtualDrv
         {
             E_DispenserMode oldMode = _Mode;
             _Mode = OnDispenserModeChanging(pNewMode);
-            if (_Mode != oldMode) OnDispenserModeChanged(new DispenserModeChangedEventArgs(oldMode, _Mode));
+            if (_Mode != oldMode) OnDispenserModeChanged(new DispenserModeChangedEventArgs(_Mode));
             return _Mode == pNewMode;
         }
 
@@ -207,7 +204,7 @@ namespace HERO_VirtualDrv
         #endregion
 
         #region Events
-        public virtual event StatusRefreshedEventHandler StatusRefreshed;
+        public abstract event StatusRefreshedEventHandler StatusRefreshed;
         public event EventHandler<SteadyWeightRequestEventArgs> SteadyWeightRequest;
         public event EventHandler<SteadyWeightRequestEventArgs> TareScaleRequest;
         public event SlaveConnectionChangedEventHandler SlaveConnectionChanged;
@@ -215,10 +212,7 @@ namespace HERO_VirtualDrv
         public event EventHandler<OverDispensedEventArgs> OverDispensed;
         public event EventHandler<ConfirmRequestEventArgs> ConfirmRequest;
 
-        protected virtual void OnStatusRefreshed()
-        {
-            if (StatusRefreshed != null) StatusRefreshed(this, new StatusRefreshedEventArgs(null));
-        }
+        protected abstract void OnStatusRefreshed();
         protected void OnSteadyWeightRequest(SteadyWeightRequestEventArgs e)
         {
             if (SteadyWeightRequest != null) SteadyWeightRequest(this, e);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using HERO_VirtualDrv;
 using JalmeZa;
@@ -180,6 +181,31 @@ namespace JalmeZa.Tests
                 Assert.Equal(50, report[0].DispG, 1);
                 Assert.Equal(5, report[1].DispG, 1);
             }
+        }
+
+        [Fact]
+        public void MultiCanisterPlanReusesTheCanistersOfACachedCombinedResult()
+        {
+            SHDDispenser drv = new SHDDispenser();
+            drv.DataPath = Path.Combine(Path.GetTempPath(), "JalmeZaTests", Guid.NewGuid().ToString());
+            Assert.True(drv.OpenConnection(0, true));
+            DispensingFormulaComp cached = Comp(2, 20, false);
+            cached.ColorantCode = "K";
+            cached.CanisterList = new DispensingCanisterList();
+            cached.CanisterList.Add(new DispensingCanister(cached.CanisterList, 2, 10));
+            cached.CanisterList.Add(new DispensingCanister(cached.CanisterList, 7, 10));
+            drv.CombinedOk.Add(new CombinedDispenseData(new SHDGetVolumetricCalibrationResult(cached), cached, 20, 20, null));
+
+            DispensingFormulaComp comp = Comp(9, 20, false);
+            comp.ColorantCode = "K";
+            DispensingFormula formula = Rig.Formula(E_DispensingType.Combined, comp);
+            int favorite = 0;
+            Assert.True(drv.DispenserMultiCanisterCustomOptimization(drv, formula, 0, ref favorite, new List<int> { 1, 6 }));
+            Assert.Equal(2, favorite);
+            Assert.Equal(new[] { 2, 7 }, comp.CanisterList.Select(c => c.Circuit).ToArray());
+            // Canister 7 is not among the available ones
+            comp.CanisterList = null;
+            Assert.False(drv.DispenserMultiCanisterCustomOptimization(drv, formula, 0, ref favorite, new List<int> { 1, 2 }));
         }
     }
 }
