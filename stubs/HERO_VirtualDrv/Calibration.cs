@@ -1,5 +1,5 @@
 // Stand-in for the host framework (HERO_VirtualDrv): the calibration base classes. One XML file
-// per circuit, CircuitNN.xml, under CalibrationPath (DataPath\Calibration).
+// per circuit, CircuitNN.xml, under CalibrationPath (DataPath/Calibration).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -375,7 +375,7 @@ namespace HERO_VirtualDrv
             get { return _Parent; }
         }
 
-        /// <summary>DataPath\Calibration; "" without a dispenser</summary>
+        /// <summary>DataPath/Calibration; "" without a dispenser</summary>
         public string CalibrationPath
         {
             get { return _Parent == null ? "" : Path.Combine(_Parent.DataPath, "Calibration"); }

@@ -60,7 +60,7 @@ namespace HERO_VirtualDrv
             get { return _DataPath; }
             set { _DataPath = value; }
         }
-        /// <summary>Folder of the diagnostic log; DataPath\Log when not set</summary>
+        /// <summary>Folder of the diagnostic log; DataPath/Log when not set</summary>
         public string DiagnosticLogPath
         {
             get { return _DiagnosticLogPath == "" ? Path.Combine(_DataPath, "Log") : _DiagnosticLogPath; }
