@@ -1,6 +1,6 @@
 // Stand-in for the SHD dispenser board: answers the board's commands on the TCP port of COM n
-// (SMSP_TCP_BASE + n on SMSP_HOST), with the frames of the SMSPMaster stand-in, and keeps a plain
-// state that the commands change. Usage: mono SHDBoard.exe <n>
+// (SMSP_TCP_BASE + n on SMSP_HOST), with the frames and conversions of the SMSPMaster stand-in,
+// and keeps a plain state that the commands change. Usage: mono SHDBoard.exe <n>
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,12 +8,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using HERO_VirtualDrv;
 
 namespace SHDBoard
 {
     public class Board
     {
-        const byte STX = 0x02, ETX = 0x03, ACK = 0x06, NACK = 0x15;
         const byte StandBy = 0x01, GravimetricDosing = 0x02, VolumetricDosing = 0x03, ElevatorMoving = 0x04;
         const int SetupNotSentBit = 13;
         const int RunMSec = 300;
@@ -45,11 +45,8 @@ namespace SHDBoard
 
         public Board(int pComPort)
         {
-            int tcpBase;
-            if (!int.TryParse(Environment.GetEnvironmentVariable("SMSP_TCP_BASE"), out tcpBase)) tcpBase = 50000;
-            string host = Environment.GetEnvironmentVariable("SMSP_HOST") ?? "localhost";
-            IPAddress address = Dns.GetHostAddresses(host).First(a => a.AddressFamily == AddressFamily.InterNetwork);
-            _Listener = new TcpListener(address, tcpBase + pComPort);
+            IPAddress address = Dns.GetHostAddresses(SMSPMaster.Host).First(a => a.AddressFamily == AddressFamily.InterNetwork);
+            _Listener = new TcpListener(address, SMSPMaster.TcpPort(pComPort));
         }
 
         public void Start()
@@ -88,7 +85,7 @@ namespace SHDBoard
                     {
                         int first = stream.ReadByte();
                         if (first < 0) return;
-                        if (first != STX) continue;
+                        if (first != SMSPMaster.STX) continue;
                         int len = stream.ReadByte();
                         byte[] rest = new byte[len + 2];
                         int read = 0;
@@ -104,39 +101,12 @@ namespace SHDBoard
                         {
                             reply = Answer(msg);
                         }
-                        stream.Write(Frame(reply), 0, reply.Length + 4);
+                        stream.Write(SMSPMaster.Frame(reply), 0, reply.Length + 4);
                     }
                 }
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
-        }
-
-        private static byte[] Frame(byte[] pMsg)
-        {
-            byte[] frame = new byte[pMsg.Length + 4];
-            frame[0] = STX;
-            frame[1] = (byte)pMsg.Length;
-            pMsg.CopyTo(frame, 2);
-            int sum = pMsg.Length;
-            foreach (byte b in pMsg) sum += b;
-            frame[pMsg.Length + 2] = (byte)sum;
-            frame[pMsg.Length + 3] = ETX;
-            return frame;
-        }
-
-        private static int ToInt(byte[] pBytes, int pStart, int pLength)
-        {
-            int value = 0;
-            for (int i = 0; i < pLength; i++) value = (value << 8) | pBytes[pStart + i];
-            return value;
-        }
-
-        private static byte[] ToBytes(int pValue, int pLength)
-        {
-            byte[] bytes = new byte[pLength];
-            for (int i = pLength - 1; i >= 0; i--, pValue >>= 8) bytes[i] = (byte)pValue;
-            return bytes;
         }
 
         /// <summary>Moves a running dispense or elevator on to the present time</summary>
@@ -162,7 +132,7 @@ namespace SHDBoard
         /// <summary>ACK, the command and its data; NACK and a code when refused</summary>
         public byte[] Answer(byte[] pMsg)
         {
-            if (pMsg.Length == 0) return new byte[] { ACK };
+            if (pMsg.Length == 0) return new byte[] { SMSPMaster.ACK };
             char cmd = (char)pMsg[0];
             byte[] data = pMsg.Skip(1).ToArray();
             string line = cmd + " " + BitConverter.ToString(data);
@@ -195,22 +165,22 @@ namespace SHDBoard
                     _VolumetricSteps = new List<int>();
                     for (int i = 3; i + 3 < data.Length; i += 4)
                     {
-                        if (data[i + 3] > 0) _VolumetricSteps.Add(ToInt(data, i, 3));
+                        if (data[i + 3] > 0) _VolumetricSteps.Add(Conversion.ByteArrayToInt(data, i, 3));
                     }
                     _GravimetricTargetG = -1;
                     break;
                 case 'P':
-                    _GravimetricTargetG = ToInt(data, 8, 3) / 100.0;
+                    _GravimetricTargetG = Conversion.ByteArrayToDouble(data, 8, 3, 2);
                     _VolumetricSteps = null;
                     break;
                 case 'S':
-                    if (Status != StandBy) return new byte[] { NACK, 0x55 };
+                    if (Status != StandBy) return new byte[] { SMSPMaster.NACK, 0x55 };
                     if (_VolumetricSteps != null)
                         Run(VolumetricDosing, Weight + _VolumetricSteps.Sum() / 80.0, _VolumetricSteps.Max());
                     else if (_GravimetricTargetG >= 0)
                         Run(GravimetricDosing, Math.Max(Weight, _GravimetricTargetG + 0.3), 0);
                     else
-                        return new byte[] { NACK, 0x53 };
+                        return new byte[] { SMSPMaster.NACK, 0x53 };
                     _VolumetricSteps = null;
                     _GravimetricTargetG = -1;
                     break;
@@ -223,15 +193,15 @@ namespace SHDBoard
                 case 'p':
                     break;
                 case 'G':
-                    reply = ToBytes(AvailableEv, 3);
+                    reply = Conversion.IntToByteArray(AvailableEv, 3);
                     break;
                 case 'i':
                     // P1, HC244 (agitator groups), EV 1-8, 9-16, 17-24, aux, agitator and motor byte
                     reply = new byte[] { P1Inputs, (byte)(Manual[4] & 7), Manual[2], Manual[1], Manual[0], Manual[5], Manual[4] };
                     break;
                 case 'F':
-                    reply = new byte[] { Status }.Concat(ToBytes(AlarmFlags, 2)).Concat(ToBytes((int)Math.Round(Weight * 100), 3))
-                        .Concat(ToBytes(Encoder, 3)).Concat(new byte[] { P1Inputs, (byte)(Manual[4] & 7), 0 }).ToArray();
+                    reply = new byte[] { Status }.Concat(Conversion.IntToByteArray(AlarmFlags, 2)).Concat(Conversion.IntToByteArray((int)Math.Round(Weight * 100), 3))
+                        .Concat(Conversion.IntToByteArray(Encoder, 3)).Concat(new byte[] { P1Inputs, (byte)(Manual[4] & 7), 0 }).ToArray();
                     break;
                 case 'w':
                     reply = Version;
@@ -240,12 +210,12 @@ namespace SHDBoard
                     _CounterStart = DateTime.Now;
                     break;
                 case 'q':
-                    reply = ToBytes((int)((DateTime.Now - _CounterStart).TotalMilliseconds / 100), 4);
+                    reply = Conversion.IntToByteArray((int)((DateTime.Now - _CounterStart).TotalMilliseconds / 100), 4);
                     break;
                 default:
-                    return new byte[] { NACK, 0x50 };
+                    return new byte[] { SMSPMaster.NACK, 0x50 };
             }
-            return new byte[] { ACK, (byte)cmd }.Concat(reply ?? new byte[0]).ToArray();
+            return new byte[] { SMSPMaster.ACK, (byte)cmd }.Concat(reply ?? new byte[0]).ToArray();
         }
     }
 
