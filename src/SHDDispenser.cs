@@ -1903,8 +1903,8 @@ namespace JalmeZa
         }
         /// <summary>
         /// Refills every external canister in the group for the longest time-to-full of the group,
-        /// running the group's agitator output. Levels are advanced by PumpMlPerSec once per second
-        /// rather than read back.
+        /// running the group's agitator output. Levels are advanced by PumpMlPerSec once per second,
+        /// up to InternalCapacity, rather than read back.
         /// </summary>
         private void FillExternalCanistersGroup(int pAgitationGroup, bool pShowWindow)
         {
@@ -1954,7 +1954,7 @@ namespace JalmeZa
                             iSteps++;
                             for (int i = 0; i < myIndexToFill.Count; i++)
                             {
-                                this._Canisters[myIndexToFill[i]].Settings.ExtData.InternalCurrentLevel += this._Canisters[myIndexToFill[i]].Settings.ExtData.PumpMlPerSec;
+                                this._Canisters[myIndexToFill[i]].Settings.ExtData.InternalCurrentLevel = Math.Min(this._Canisters[myIndexToFill[i]].Settings.ExtData.InternalCapacity, this._Canisters[myIndexToFill[i]].Settings.ExtData.InternalCurrentLevel + this._Canisters[myIndexToFill[i]].Settings.ExtData.PumpMlPerSec);
                             }
                             if (myForm != null) myForm.SetTiming(iSteps);
                         }

@@ -146,7 +146,9 @@ namespace JalmeZa.Tests
                 rig.OpenWithCanisters("<Canister><Circuit>1</Circuit><Settings><IsExternal>true</IsExternal><ExtData>" +
                     "<AgitationGroup>2</AgitationGroup><InternalCapacity>100</InternalCapacity><InternalCurrentLevel>40</InternalCurrentLevel>" +
                     "<PumpMlPerSec>30</PumpMlPerSec></ExtData></Settings><Association><ColorantCode>K1</ColorantCode></Association></Canister>" +
-                    "<Canister><Circuit>2</Circuit></Canister>");
+                    "<Canister><Circuit>2</Circuit><Settings><IsExternal>true</IsExternal><ExtData>" +
+                    "<AgitationGroup>2</AgitationGroup><InternalCapacity>50</InternalCapacity><InternalCurrentLevel>40</InternalCurrentLevel>" +
+                    "<PumpMlPerSec>30</PumpMlPerSec></ExtData></Settings></Canister>");
                 int asked = 0;
                 rig.Drv.ConfirmRequest += (s, e) => asked++;
 
@@ -154,6 +156,8 @@ namespace JalmeZa.Tests
                 Assert.Equal(1, asked);
                 ExternalCanisterData ext = rig.Drv.Canisters.GetItemFromCircuit(1).Settings.ExtData;
                 Assert.Equal(100, ext.InternalCurrentLevelPerc);
+                // The canister of the group that needs less time stops at its capacity
+                Assert.Equal(50, rig.Drv.Canisters.GetItemFromCircuit(2).Settings.ExtData.InternalCurrentLevel);
                 string[] manual = rig.Received('M');
                 Assert.Contains("00-00-00-00-02-00", manual); // group 2 pump on, then off
                 Assert.Equal("00-00-00-00-00-00", manual[manual.Length - 1]);
