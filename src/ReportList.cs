@@ -149,15 +149,15 @@ namespace JalmeZa
                             int i1=-1;
                             int i2 = this[i].FormulaComp.CanisterList.Count;
                             // Scans from the end for the insert position: past single-circuit
-                            // entries, stopping before the last multi-canister entry that has
-                            // fewer canisters.
+                            // entries and multi-canister entries that have fewer canisters,
+                            // stopping at the first one that has as many or more.
                             for(int j=lList.Count-1;j>=0;j--){
                                 if (this[lList[j]].FormulaComp.IsMultiCanister)
                                 {
                                     if (i2 > this[lList[j]].FormulaComp.CanisterList.Count) 
                                     { i1 = j;
-                                        break;
                                     }
+                                    else break;
                                 }else
                                 {
                                     i1 = j;

@@ -108,9 +108,12 @@ namespace JalmeZa
 					{
 
 						XmlSerializer reader = new XmlSerializer(typeof(SHDCalibrationData));
-						TextReader textReader = new StreamReader (this.GetXmlFullFileName());
-						SHDCalibrationData tmp = (SHDCalibrationData)reader.Deserialize(textReader);
-						textReader.Close();
+						SHDCalibrationData tmp;
+						using (TextReader textReader = new StreamReader (this.GetXmlFullFileName()))
+						{
+							tmp = (SHDCalibrationData)reader.Deserialize(textReader);
+							textReader.Close();
+						}
 						// The fields of the deserialized copy are taken over by reference, not
 						// copied.
 						this.CloneInfoFrom(tmp);
@@ -148,9 +151,11 @@ namespace JalmeZa
 						Directory.CreateDirectory(this._Parent.CalibrationPath);
 					}
 					XmlSerializer writer = new XmlSerializer(typeof(SHDCalibrationData));
-					TextWriter textWriter = new StreamWriter(this.GetXmlFullFileName());
-					writer.Serialize(textWriter, this);
-					textWriter.Close();
+					using (TextWriter textWriter = new StreamWriter(this.GetXmlFullFileName()))
+					{
+						writer.Serialize(textWriter, this);
+						textWriter.Close();
+					}
 					result = true;
 				}
 			}
@@ -192,6 +197,7 @@ namespace JalmeZa
 				this._GravimetricAutocalibrationTolerance = pSource.GravimetricAutocalibrationTolerance;
 
 				this._VolumetricMinML = pSource.VolumetricMinML;
+				this._VolumetricMinSteps = pSource.VolumetricMinSteps;
 				this._VolumetricThresholds = pSource.VolumetricThresholds;
                 this._MaximumTolerance = pSource.MaximumTolerance;
                 this._AdviseTolerance = pSource.AdviseTolerance;
@@ -365,8 +371,8 @@ namespace JalmeZa
 												pData.Tail = steadyWeight.Weight - mass;
 												toSave = true;
 											}
-											this._DispensedML += steadyWeight.Weight / pSW;
 										}
+										this._DispensedML += steadyWeight.Weight / pSW;
 									}
 								}
 							}
@@ -568,6 +574,10 @@ namespace JalmeZa
 								evaluateRecalcSteps = true;
 							}
 						}
+					}
+					else
+					{
+						evaluateRecalcSteps = false;
 					}
 				}
 				pData.RecalculatedSteps = !(pData.Steps == steps);

@@ -366,6 +366,12 @@ namespace JalmeZa
             }
             catch
             {
+                try
+                {
+                    this._Drv.CloseConnection();
+                }
+                catch { }
+                this._Mode = E_DispenserMode.Undefined;
                 return false;
             }
         }
@@ -893,13 +899,13 @@ namespace JalmeZa
                                 {
                                     myReturn.Succesful = false;
                                 }
-                                // The timeout counts from the start of reading, not from the last
-                                // reset of the window.
-                                if (!myReturn.Succesful && myStartReadTime.AddMilliseconds(pArgs.TimeOutMSec) < DateTime.Now)
-                                {
-                                    myReturn.IsInTimeOut = true;
-                                    bContinue = false;
-                                }
+                            }
+                            // The timeout counts from the start of reading, not from the last
+                            // reset of the window.
+                            if (!myReturn.Succesful && myStartReadTime.AddMilliseconds(pArgs.TimeOutMSec) < DateTime.Now)
+                            {
+                                myReturn.IsInTimeOut = true;
+                                bContinue = false;
                             }
                         }
                         else

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading.Tasks;
 using HERO_VirtualDrv;
 using JalmeZa;
 using Xunit;
@@ -100,11 +101,15 @@ namespace JalmeZa.Tests
                 // The smallest shot, 0.078 ml, takes 8 steps at the new factor
                 Assert.True(cal.CalibrateDrop(1));
                 Assert.Equal(8, cal.VolumetricMinSteps);
+                Assert.True(cal.Save());
+                SHDCalibrationDataList reloaded = new SHDCalibrationDataList(rig.Drv);
+                Assert.True(reloaded.LoadAll());
+                Assert.Equal(8, reloaded.GetItemFromCircuit(5).VolumetricMinSteps);
             }
         }
 
         [Fact]
-        public void DemoCalibrationWeighsGramsAtTheSpecificWeight()
+        public async Task DemoCalibrationWeighsGramsAtTheSpecificWeight()
         {
             SHDDispenser drv = new SHDDispenser();
             drv.DataPath = Path.Combine(Path.GetTempPath(), "JalmeZaTests", System.Guid.NewGuid().ToString());
@@ -118,6 +123,12 @@ namespace JalmeZa.Tests
             Assert.False(cal.CalibrateVolumetricThr(cal.VolumetricThresholds.GetThresholdFromML(10), 1.5));
             Assert.Equal(10, detMl, 3);
             Assert.Equal(1, cal.VolumetricThresholds.GetThresholdFromML(10).Factor);
+
+            // A full pail ends the calibration
+            cal.DispensedML = cal.CanCapacityML;
+            Task<bool> calibrate = Task.Run(() => cal.CalibrateVolumetricThr(cal.VolumetricThresholds.GetThresholdFromML(10), 1.5));
+            Assert.Same(calibrate, await Task.WhenAny(calibrate, Task.Delay(10000)));
+            Assert.False(await calibrate);
         }
 
         [Fact]

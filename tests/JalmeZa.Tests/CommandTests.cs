@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using HERO_VirtualDrv;
 using JalmeZa;
 using Xunit;
@@ -112,7 +113,7 @@ namespace JalmeZa.Tests
         }
 
         [Fact]
-        public void TareZeroesAndSteadyWeightReadsTheScale()
+        public async Task TareZeroesAndSteadyWeightReadsTheScale()
         {
             using (Rig rig = new Rig(true, true))
             {
@@ -127,6 +128,14 @@ namespace JalmeZa.Tests
                 Assert.True(weight.Succesful);
                 Assert.Equal(12.34, weight.Weight, 2);
                 Assert.Same(rig.Drv.Status, weight.LastStatus);
+
+                // With no status refresh interval no weight is taken: the wait still times out
+                rig.Drv.RefreshStatusInterval = 0;
+                GetSteadyWeightArgs args = new GetSteadyWeightArgs();
+                args.TimeOutMSec = 1000;
+                Task<GetSteadyWeightResult> read = Task.Run(() => rig.Drv.GetSteadyWeight(args));
+                Assert.Same(read, await Task.WhenAny(read, Task.Delay(10000)));
+                Assert.True((await read).IsInTimeOut);
             }
         }
 
