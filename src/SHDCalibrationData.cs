@@ -333,7 +333,7 @@ namespace JalmeZa
 						double mass = pData.CalQuantityML * pSW;
 						// Speed is turned from a percentage into 0..255. For example, 80 % gives
 						// 204.
-						byte bSpeedSteps = (byte)((pData.SpeedPerc) * 255 / 100);
+						byte bSpeedSteps = (byte)(pData.SpeedPerc * SHDConstants.C_MAXSPEED / 100);
 						if (this.ControlPail(mass / pSW))
 						{
 							// The limit passed here is mass plus 10 g.
@@ -433,7 +433,7 @@ namespace JalmeZa
 				}
 
 				SHDCmdResult tmpResult;
-				byte bSpeedSteps = (byte)(pData.ThrData.SpeedPerc * 255 / 100);
+				byte bSpeedSteps = (byte)(pData.ThrData.SpeedPerc * SHDConstants.C_MAXSPEED / 100);
 				double tolerance = pData.ExpML * pData.ThrData.TolerancePerc / 100;
 				// Tolerance is never below the physical maximum tolerance. For example, 5 % of 1
 				// ml gives 0.05, and this is raised if Physical is higher.
@@ -665,7 +665,7 @@ namespace JalmeZa
 		{
 			get
 			{
-				return 255;
+				return SHDConstants.C_MAXSPEED;
 			}
 		}
 
@@ -676,7 +676,7 @@ namespace JalmeZa
 		{
 			get
 			{
-				return 80;
+				return SHDConstants.C_VOLCAL_DEFAULT;
 			}
 		}
     }

@@ -247,7 +247,7 @@ namespace JalmeZa
         {
             get
             {
-                return 255;
+                return SHDConstants.C_MAXSPEED;
             }
         }
 
@@ -258,7 +258,7 @@ namespace JalmeZa
         {
             get
             {
-                return 80;
+                return SHDConstants.C_VOLCAL_DEFAULT;
             }
         }
 	}

@@ -205,7 +205,7 @@ namespace JalmeZa
         {
             get
             {
-                return _Drv.MinSpeed * 100.0 / 255.0;
+                return _Drv.MinSpeed * 100.0 / SHDConstants.C_MAXSPEED;
             }
             set
             {
@@ -213,7 +213,7 @@ namespace JalmeZa
                 // and reads back as about 49.8%.
                 if (value >= 0.0 && value <= 100.0)
                 {
-                    _Drv.MinSpeed = (byte)((255.0 * value) / 100.0);
+                    _Drv.MinSpeed = (byte)((SHDConstants.C_MAXSPEED * value) / 100.0);
                 }
             }
         }
@@ -224,13 +224,13 @@ namespace JalmeZa
         {
             get
             {
-                return _Drv.MaxSpeed * 100.0 / 255.0;
+                return _Drv.MaxSpeed * 100.0 / SHDConstants.C_MAXSPEED;
             }
             set
             {
                 if (value >= 0.0 && value <= 100.0)
                 {
-                    _Drv.MaxSpeed = (byte)((255.0 * value) / 100.0);
+                    _Drv.MaxSpeed = (byte)((SHDConstants.C_MAXSPEED * value) / 100.0);
                 }
             }
         }
@@ -241,13 +241,13 @@ namespace JalmeZa
         {
             get
             {
-                return _Drv.MaxDispensingSpeed  * 100.0 / 255.0;
+                return _Drv.MaxDispensingSpeed  * 100.0 / SHDConstants.C_MAXSPEED;
             }
             set
             {
                 if (value >= 0.0 && value <= 100.0)
                 {
-                    _Drv.MaxDispensingSpeed  = (byte)((255.0 * value) / 100.0);
+                    _Drv.MaxDispensingSpeed  = (byte)((SHDConstants.C_MAXSPEED * value) / 100.0);
                 }
             }
         }
@@ -1312,8 +1312,8 @@ namespace JalmeZa
                 if (pFormulaComp.Circuit > 0 && pFormulaComp.Circuit <= 24)
                 {
                     SHDCalibrationData myCal = this.Calibration.GetItemFromCircuit(pFormulaComp.Circuit);
-                    myBack.LowSpeed = (myCal.GravimetricLowSpeed.SpeedPerc * 255) / 100;
-                    myBack.HighSpeed = (myCal.GravimetricHighSpeed.SpeedPerc * 255) / 100;
+                    myBack.LowSpeed = (myCal.GravimetricLowSpeed.SpeedPerc * SHDConstants.C_MAXSPEED) / 100;
+                    myBack.HighSpeed = (myCal.GravimetricHighSpeed.SpeedPerc * SHDConstants.C_MAXSPEED) / 100;
                     myBack.TailG = myCal.GravimetricLowSpeed.Tail  * myCal.GravimetricLowSpeed.SecurityFactor;
                     myBack.ChangeSpeedThreshold = myCal.GravimetricHighSpeed.Tail * myCal.GravimetricHighSpeed.SecurityFactor ;
                     // Both thresholds are clamped to zero so a request smaller than a tail does
@@ -1346,7 +1346,7 @@ namespace JalmeZa
             SHDGetVolumetricCalibrationResult myBack = new SHDGetVolumetricCalibrationResult(pFormulaComp);
             try
             {
-                double dSpeed = 100;
+                double dSpeed = SHDConstants.C_VOLSPEED_DEFAULT;
                 if (!pFormulaComp.IsMultiCanister || !pAllowMulticanister)
                 {
                     SHDGetVolumetricCalibrationResult myExternalResult = 
@@ -1397,7 +1397,7 @@ namespace JalmeZa
             SHDGetVolumetricCalibrationResult myBack = new SHDGetVolumetricCalibrationResult(new DispensingFormulaComp(pCircuit, pReqMl, false));
             try
             {
-                double dSpeed = 100;
+                double dSpeed = SHDConstants.C_VOLSPEED_DEFAULT;
 
 
                 int myMinSteps = 0;
@@ -1409,12 +1409,12 @@ namespace JalmeZa
                     if (myCal.VolumetricMinSteps > 0) myMinSteps = myCal.VolumetricMinSteps;
                     // Calibration speed is stored in percent. The board takes 0–255, so 50%
                     // becomes 127.5.
-                    dSpeed = (myData.SpeedPerc * 255) / 100;
+                    dSpeed = (myData.SpeedPerc * SHDConstants.C_MAXSPEED) / 100;
                     myBack.Steps = myData.CalculateSteps(pReqMl);
                 }
                 else
                 {
-                    myBack.Steps = (int)Math.Round(80 * pReqMl, 0);
+                    myBack.Steps = (int)Math.Round(SHDConstants.C_VOLCAL_DEFAULT * pReqMl, 0);
                 }
                 if (myBack.Steps < myMinSteps) myBack.Steps = myMinSteps;
                 myBack.Speed = dSpeed;

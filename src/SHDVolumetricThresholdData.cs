@@ -31,7 +31,7 @@ namespace JalmeZa
 		{
 			get
 			{
-				return (255.0);
+				return SHDConstants.C_MAXSPEED;
 			}
 		}
 
@@ -42,7 +42,7 @@ namespace JalmeZa
 		{
 			get
 			{
-				return 80;
+				return SHDConstants.C_VOLCAL_DEFAULT;
 			}
 		}
 	}
