@@ -210,7 +210,7 @@ namespace JalmeZa
                             lComp.Circuit==pFormulaComp.Circuit)
                         {
                             bOK = true;
-                            for (int j = 0;j<pFormulaComp.CanisterList.Count && bOK!=false; j++)
+                            for (int j = 0;j<pFormulaComp.CanisterList.Count && bOK; j++)
                             {
                                 bOK= pFormulaComp.CanisterList[j].Circuit == lComp.CanisterList[j].Circuit;
                             }
@@ -249,7 +249,7 @@ namespace JalmeZa
                 {
                     // Entries older than the given minutes are dropped; zero or a negative value
                     // drops every entry older than the current moment.
-                    if ((DateTime.Now - this[i].LastDateTime).TotalMinutes > (double)pMinutes)
+                    if ((DateTime.Now - this[i].LastDateTime).TotalMinutes > pMinutes)
                     {
                         this.RemoveAt(i);
                     }

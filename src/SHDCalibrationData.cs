@@ -112,12 +112,10 @@ namespace JalmeZa
 						using (TextReader textReader = new StreamReader (this.GetXmlFullFileName()))
 						{
 							tmp = (SHDCalibrationData)reader.Deserialize(textReader);
-							textReader.Close();
 						}
 						// The fields of the deserialized copy are taken over by reference, not
 						// copied.
 						this.CloneInfoFrom(tmp);
-						tmp = null;
 						result = true;
 					}
 					else
@@ -154,7 +152,6 @@ namespace JalmeZa
 					using (TextWriter textWriter = new StreamWriter(this.GetXmlFullFileName()))
 					{
 						writer.Serialize(textWriter, this);
-						textWriter.Close();
 					}
 					result = true;
 				}

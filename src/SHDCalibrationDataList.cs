@@ -83,7 +83,7 @@ namespace JalmeZa
 			{
 				if (item is SHDCalibrationData)
 				{
-					base.Add((IVolumetricCalibrationData)item);
+					base.Add(item);
 				}
 				else
 				{
@@ -118,7 +118,7 @@ namespace JalmeZa
 			{
 				if (item is SHDCalibrationData)
 				{
-					base.Insert (index, (IVolumetricCalibrationData)item);
+					base.Insert (index, item);
 				}
 				else
 				{

@@ -613,8 +613,7 @@ namespace JalmeZa
         {
             try
             {
-                SHDCmdResult myRetValue = this._Drv.SetAutomaticAgitation(_Agitation);
-                return myRetValue;
+                return this._Drv.SetAutomaticAgitation(_Agitation);
             }
             catch (Exception ex)
             {
@@ -627,8 +626,7 @@ namespace JalmeZa
         {
             try
             {
-                SHDCmdResult myRetValue = _Drv.ManualCommands(_ManualCommands);
-                return myRetValue;
+                return _Drv.ManualCommands(_ManualCommands);
             }
             catch (Exception ex)
             {
@@ -750,7 +748,6 @@ namespace JalmeZa
                 bool bFirtTime = true;
                 DateTime myRefreshStatusTime = DateTime.Now;
 
-                bContinue = true;
                 while (bContinue)
                 {
                     if (!bFirtTime) System.Threading.Thread.Sleep(100);
@@ -832,7 +829,6 @@ namespace JalmeZa
                     if (iArrayNumber < ((double)pArgs.MinSteadyMSec / pArgs.ReadEachMSec)) iArrayNumber++;
 
                     Thread.Sleep(pArgs.InitialWait);
-                    bContinue = true;
                     while (bContinue)
                     {
                         Application.DoEvents();
@@ -1452,7 +1448,6 @@ namespace JalmeZa
                 frmManualCommands myForm = new frmManualCommands(this, pCircuits);
                 myForm.ShowDialog();
                 myForm.Dispose();
-                myForm = null;
             }
             catch
             {
@@ -1472,8 +1467,7 @@ namespace JalmeZa
             try
             {
                 string sValue = p.ToString();
-                int iPos = 0;
-                iPos = sValue.IndexOf(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+                int iPos = sValue.IndexOf(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                 if (iPos >= 0)
                 {
                     iRetValue = sValue.Length - iPos - 1;
@@ -2456,8 +2450,7 @@ namespace JalmeZa
                 {
                     for (int i = 0; i < pFormula.Count && !bInterrupted; i++)
                     {
-                        int iCombinedIndex = -1;
-                        iCombinedIndex = _CombinedOK.FindFormulaComp(pFormula[i]);
+                        int iCombinedIndex = _CombinedOK.FindFormulaComp(pFormula[i]);
                         if (iCombinedIndex >= 0)
                         {
                             // The component is flagged on both the sorted formula and the live

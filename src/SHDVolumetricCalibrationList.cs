@@ -49,7 +49,7 @@ namespace JalmeZa
 				if (this.Count > 0)
 				{
 					this.SortBySpeed(pSortingMode);
-					CmdVolumetricDispenseArgs myArrPart = new JalmeZa.CmdVolumetricDispenseArgs();
+					CmdVolumetricDispenseArgs myArrPart = new CmdVolumetricDispenseArgs();
 					myArr.Add(myArrPart);
 					double lastSpeed = -1;
 					for (int i = 0; i < this.Count; i++)
