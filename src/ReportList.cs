@@ -94,10 +94,10 @@ namespace JalmeZa
         public int FindDispensedQuantity(int pCircuit, double pReqMl, double pReqG)
         {
             // -1 means not found; the loop stops at the first match.
-            int i1 = -1;
+            int iFound = -1;
             try
             {
-                for (int i = 0; i < this.Count && i1 < 0; i++)
+                for (int i = 0; i < this.Count && iFound < 0; i++)
                 {
                     // Amounts are compared with exact double equality, so only identical requested
                     // quantities match.
@@ -106,15 +106,15 @@ namespace JalmeZa
                         (pReqG == this[i].FormulaComp.ReqG) &&
                         (pReqMl == this[i].FormulaComp.ReqMl))
                     {
-                        i1 = i;
+                        iFound = i;
                     }
                 }
             }
             catch 
             {
-                i1 = -1;
+                iFound = -1;
             }
-            return i1;
+            return iFound;
         }
 
         /// <summary>
@@ -146,26 +146,26 @@ namespace JalmeZa
                         }else
                         {
                             //cerca in base alla dimensione
-                            int i1=-1;
-                            int i2 = this[i].FormulaComp.CanisterList.Count;
+                            int iInsertAt=-1;
+                            int iCanisterCount = this[i].FormulaComp.CanisterList.Count;
                             // Scans from the end for the insert position: past single-circuit
                             // entries and multi-canister entries that have fewer canisters,
                             // stopping at the first one that has as many or more.
                             for(int j=lList.Count-1;j>=0;j--){
                                 if (this[lList[j]].FormulaComp.IsMultiCanister)
                                 {
-                                    if (i2 > this[lList[j]].FormulaComp.CanisterList.Count) 
-                                    { i1 = j;
+                                    if (iCanisterCount > this[lList[j]].FormulaComp.CanisterList.Count) 
+                                    { iInsertAt = j;
                                     }
                                     else break;
                                 }else
                                 {
-                                    i1 = j;
+                                    iInsertAt = j;
                                 }                                
                             }
-                            if (i1 >= 0)
+                            if (iInsertAt >= 0)
                             {
-                                lList.Insert(i1, i);
+                                lList.Insert(iInsertAt, i);
                             }else
                             {
                                 lList.Add(i);
@@ -188,11 +188,11 @@ namespace JalmeZa
         /// <returns></returns>
         public int FindFormulaComp(DispensingFormulaComp pFormulaComp)
         {
-            int i1 = -1;
+            int iFound = -1;
             try{
                 if (!pFormulaComp.IsMultiCanister)
                 {
-                    i1 = this.FindDispensedQuantity(pFormulaComp.Circuit, pFormulaComp.ReqMl,pFormulaComp.ReqG);
+                    iFound = this.FindDispensedQuantity(pFormulaComp.Circuit, pFormulaComp.ReqMl,pFormulaComp.ReqG);
                 }
                 else
                 {
@@ -216,15 +216,15 @@ namespace JalmeZa
                             }
                             if (bOK)
                             {
-                                i1 = lList[i];
+                                iFound = lList[i];
                             }
                         }
                     }
                 }
             }catch{
-                i1=-1;
+                iFound=-1;
             }
-            return i1;
+            return iFound;
         }
 
 

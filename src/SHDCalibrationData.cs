@@ -407,7 +407,7 @@ namespace JalmeZa
 				int iter = 0;
 				bool evaluateRecalcSteps = true;
 				List<double> detMLs = new List<double>();
-				List<int> steps1 = new List<int>();
+				List<int> detSteps = new List<int>();
 				int shootsNr = 1;
 				bool succeded = false;
 				// Smaller volumes are weighed over more shots. For example, 0.4 ml uses 4 shots
@@ -509,7 +509,7 @@ namespace JalmeZa
 									pData.DetInTolerance = ( pData.DetML <= evStart.MaxML && pData.DetML >= evStart.MinML);
 
 									detMLs.Add(pData.DetML);
-									steps1.Add(pData.Steps);
+									detSteps.Add(pData.Steps);
 
 									result = true;
 								}
@@ -532,21 +532,21 @@ namespace JalmeZa
 							{
 								// The best earlier attempt that weighed a positive amount is used
 								// as the base for the next correction.
-								double delta1 = Math.Abs(detMLs[i] - pData.ExpML);
-								if (delta1 < minDeltaML && detMLs[i] > 0)
+								double deltaML = Math.Abs(detMLs[i] - pData.ExpML);
+								if (deltaML < minDeltaML && detMLs[i] > 0)
 								{
-									minDeltaML = delta1;
+									minDeltaML = deltaML;
 									stepIndex = i;
 								}
-								if (delta1 > maxDeltaML)
+								if (deltaML > maxDeltaML)
 								{
-									maxDeltaML = delta1;
+									maxDeltaML = deltaML;
 								}
 							}
 							int newSteps = pData.Steps;
 							if (stepIndex >= 0)
 							{
-								pData.Steps = steps1[stepIndex];
+								pData.Steps = detSteps[stepIndex];
 								pData.DetML = detMLs[stepIndex];
 								// Proportional correction. For example, 100 steps that gave 0.8 ml
 								// against an expected 1.0 ml become 125 steps.

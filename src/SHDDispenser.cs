@@ -401,12 +401,12 @@ namespace JalmeZa
                         try
                         {
                             // Skips the port already tried above.
-                            int y = int.Parse(myPortNames[i].Substring(3, myPortNames[i].Length - 3));
-                            if (y != pPortNumber)
+                            int iPortNumber = int.Parse(myPortNames[i].Substring(3, myPortNames[i].Length - 3));
+                            if (iPortNumber != pPortNumber)
                             {
                                 try
                                 {
-                                    bRet = OpenConnection(y, pDemoMode);
+                                    bRet = OpenConnection(iPortNumber, pDemoMode);
                                 }
                                 catch { }
                             }
@@ -879,8 +879,8 @@ namespace JalmeZa
                                         if (myWeights.Count >= iArrayNumber)
                                         {
                                             myReturn.Succesful = true;
-                                            TimeSpan mc = DateTime.Now - myStartReadTime;
-                                            myReturn.SteadyTime = (int)mc.TotalMilliseconds;
+                                            TimeSpan myElapsed = DateTime.Now - myStartReadTime;
+                                            myReturn.SteadyTime = (int)myElapsed.TotalMilliseconds;
                                             bContinue = false;
                                         }
                                     }
@@ -1517,17 +1517,17 @@ namespace JalmeZa
                             myMultiCanister.Add(myResult.Clone());
                             myMultiCanister.Add(myResult.Clone());
                         }
-                        SHDCmdResult myResult2 = null;
+                        SHDCmdResult myCmdResult = null;
                         //Now all volumetric prepared for start 
-                        List<CmdVolumetricDispenseArgs> myS2 = myMultiCanister.GetDispensingList(this._FormulaSortingMode);
-                        for (int i = 0; i < myS2.Count && !bInterrupted; i++)
+                        List<CmdVolumetricDispenseArgs> myDispensingList = myMultiCanister.GetDispensingList(this._FormulaSortingMode);
+                        for (int i = 0; i < myDispensingList.Count && !bInterrupted; i++)
                         {
-                            myResult2 = this._Drv.SetVolumetricDispenseData(myS2[i]);
-                            bInterrupted = myResult2.eResult != E_MessageResult.Ok;
+                            myCmdResult = this._Drv.SetVolumetricDispenseData(myDispensingList[i]);
+                            bInterrupted = myCmdResult.eResult != E_MessageResult.Ok;
                             if (!bInterrupted)
                             {
-                                myResult2 = this._Drv.StartDispense();
-                                bInterrupted = myResult2.eResult != E_MessageResult.Ok;
+                                myCmdResult = this._Drv.StartDispense();
+                                bInterrupted = myCmdResult.eResult != E_MessageResult.Ok;
                                 if (!bInterrupted)
                                 {
                                     bInterrupted = !WaitForStandBy();
@@ -1537,7 +1537,7 @@ namespace JalmeZa
                         }
                         if (bInterrupted)
                         {
-                            switch (myResult2.eResult)
+                            switch (myCmdResult.eResult)
                             {
                                 case E_MessageResult.Ok:
                                     if (_AbortSent)
@@ -1598,8 +1598,8 @@ namespace JalmeZa
                                 pReturn[pFormulaComp.OriginalIndex].CanisterList[i].DispG = myGS;
                                 // Each canister added two entries to myMultiCanister, so canister
                                 // i's first entry sits at (i - 1) * 2.
-                                int iMultiplier = (i - 1) * 2;
-                                myCD.Add(new CombinedCanisterData(myMultiCanister[iMultiplier], myMultiCanister[iMultiplier].Steps, myMultiCanister[iMultiplier].Steps, myGS, myMLS));//ok
+                                int iFirstEntry = (i - 1) * 2;
+                                myCD.Add(new CombinedCanisterData(myMultiCanister[iFirstEntry], myMultiCanister[iFirstEntry].Steps, myMultiCanister[iFirstEntry].Steps, myGS, myMLS));//ok
                             }
                             if (bWeightOk)
                             {
@@ -2215,7 +2215,7 @@ namespace JalmeZa
             try
             {
                 double dDispensed = 0;
-                int startEncoder = 0;
+                int iMissedShots = 0;
                 CmdVolumetricDispenseArgs myArgs = new CmdVolumetricDispenseArgs();
                 myArgs.InitRecTime = this._InitRecTime;
                 myArgs.Speed = (byte)myVCal.Speed;
@@ -2249,30 +2249,30 @@ namespace JalmeZa
                                 _ActualFormula[pFormulaComp.OriginalIndex].DispG = myWeight.Weight;
                             }
                             pReturn[pFormulaComp.OriginalIndex].DispG = myWeight.Weight;
-                            double dWeightDispenser = pFormulaComp.ReqG - myWeight.Weight;
+                            double dMissingG = pFormulaComp.ReqG - myWeight.Weight;
                             // The grams dispensed are the drop in the missing amount. Example: 3.0
                             // g were missing and 1.2 g are missing now, so 1.8 g were dispensed.
-                            dDispensed = myToDoseG - dWeightDispenser;
-                            myToDoseG = dWeightDispenser;
+                            dDispensed = myToDoseG - dMissingG;
+                            myToDoseG = dMissingG;
                             if (dDispensed <= 0)
                             {
                                 dDispensed = 0;
                                 // A shot that does not raise the weight is retried. From the
                                 // second consecutive miss on, each retry gets one more step, so a
                                 // shot below the pump's dead band eventually moves paint.
-                                startEncoder++;
-                                if (startEncoder > 1)
+                                iMissedShots++;
+                                if (iMissedShots > 1)
                                 {
                                     myArgs[0].Steps += 1;
                                 }
                             }
                             else
                             {
-                                startEncoder = 0;
+                                iMissedShots = 0;
                             }
                             // When the target is hit exactly, the full requested weight counts as
                             // dispensed, which also ends the retry loop.
-                            if (dWeightDispenser == 0) dDispensed = pFormulaComp.ReqG;
+                            if (dMissingG == 0) dDispensed = pFormulaComp.ReqG;
                             if (!myWeight.Succesful && !bInterrupted)
                             {
                                 bInterrupted = true;
@@ -2316,20 +2316,20 @@ namespace JalmeZa
                     bool bInterrupted = false;
                     SHDCmdResult myCmdResultLast = null;
                     SHDVolumetricCalibrationList myMultiCanister = new SHDVolumetricCalibrationList(this._InitRecTime);
-                    SHDGetVolumetricCalibrationResult myResult2 = this.GetVolumetricCalibration(pFormulaComp);
-                    myMultiCanister.Add(myResult2);
+                    SHDGetVolumetricCalibrationResult myCalibration = this.GetVolumetricCalibration(pFormulaComp);
+                    myMultiCanister.Add(myCalibration);
                     myResult = TareScale(new GetSteadyWeightArgs());
                     if (myResult.Succesful)
                     {
-                        List<CmdVolumetricDispenseArgs> myS2 = myMultiCanister.GetDispensingList(this._FormulaSortingMode);
+                        List<CmdVolumetricDispenseArgs> myDispensingList = myMultiCanister.GetDispensingList(this._FormulaSortingMode);
                         if (_ActualFormula != null)
                         {
                             _ActualFormula.NowDispensing.Clear();
                             _ActualFormula.NowDispensing.Add(pFormulaComp.OriginalIndex);
                         }
-                        for (int i = 0; i < myS2.Count && !bInterrupted; i++)
+                        for (int i = 0; i < myDispensingList.Count && !bInterrupted; i++)
                         {
-                            myCmdResultLast = this._Drv.SetVolumetricDispenseData(myS2[i]);
+                            myCmdResultLast = this._Drv.SetVolumetricDispenseData(myDispensingList[i]);
                             bInterrupted = myCmdResultLast.eResult != E_MessageResult.Ok;
                             if (!bInterrupted)
                             {
@@ -2437,13 +2437,13 @@ namespace JalmeZa
             try
             {
                 bool bInterrupted = false;
-                SHDVolumetricCalibrationList myS = new SHDVolumetricCalibrationList(this._InitRecTime);
+                SHDVolumetricCalibrationList myCalibrationList = new SHDVolumetricCalibrationList(this._InitRecTime);
                 if (pFormula.DispensingType != E_DispensingType.Combined)
                 {
                     for (int i = 0; i < pFormula.Count && !bInterrupted; i++)
                     {
                         SHDGetVolumetricCalibrationResult myResult = GetVolumetricCalibration(pFormula[i]);
-                        myS.Add(myResult);
+                        myCalibrationList.Add(myResult);
                     }
                 }
                 else
@@ -2464,10 +2464,10 @@ namespace JalmeZa
                             {
                                 SHDGetVolumetricCalibrationResult myResult = _CombinedOK[iCombinedIndex].VolumetricCalibrationData.Clone(pFormula[i].OriginalIndex);
                                 myResult.Steps = _CombinedOK[iCombinedIndex].FirstPartSteps;
-                                myS.Add(myResult);
+                                myCalibrationList.Add(myResult);
                                 myResult = _CombinedOK[iCombinedIndex].VolumetricCalibrationData.Clone(pFormula[i].OriginalIndex);
                                 myResult.Steps = _CombinedOK[iCombinedIndex].SecondPartSteps;
-                                myS.Add(myResult);
+                                myCalibrationList.Add(myResult);
                             }
                             else
                             {
@@ -2476,40 +2476,40 @@ namespace JalmeZa
                                     SHDGetVolumetricCalibrationResult myResult =
                                         _CombinedOK[iCombinedIndex].CanisterList[j].VolumetricCalibrationData.Clone(pFormula[i].OriginalIndex);
                                     myResult.Steps = _CombinedOK[iCombinedIndex].CanisterList[j].FirstPartSteps;
-                                    myS.Add(myResult);
+                                    myCalibrationList.Add(myResult);
                                     // A canister whose cached result has no second part gets only
                                     // the first shot.
                                     if (_CombinedOK[iCombinedIndex].CanisterList[j].SecondPartSteps > 0)
                                     {
                                         myResult = _CombinedOK[iCombinedIndex].CanisterList[j].VolumetricCalibrationData.Clone(pFormula[i].OriginalIndex);
                                         myResult.Steps = _CombinedOK[iCombinedIndex].CanisterList[j].SecondPartSteps;
-                                        myS.Add(myResult);
+                                        myCalibrationList.Add(myResult);
                                     }
                                 }
                             }
                         }
                     }
                 }
-                SHDCmdResult myResult2 = null;
+                SHDCmdResult myCmdResult = null;
                 //Now all volumetric prepared for start 
                 bInterrupted = false;
-                List<CmdVolumetricDispenseArgs> myS2 = myS.GetDispensingList(this._FormulaSortingMode);
-                for (int i = 0; i < myS2.Count && !bInterrupted; i++)
+                List<CmdVolumetricDispenseArgs> myDispensingList = myCalibrationList.GetDispensingList(this._FormulaSortingMode);
+                for (int i = 0; i < myDispensingList.Count && !bInterrupted; i++)
                 {
-                    myResult2 = this._Drv.SetVolumetricDispenseData(myS2[i]);
-                    bInterrupted = myResult2.eResult != E_MessageResult.Ok;
+                    myCmdResult = this._Drv.SetVolumetricDispenseData(myDispensingList[i]);
+                    bInterrupted = myCmdResult.eResult != E_MessageResult.Ok;
                     if (!bInterrupted)
                     {
                         // These fields let RefreshStatus report progress of the step while it is
                         // running.
-                        _ActualVolumetricDosing = myS2[i];
+                        _ActualVolumetricDosing = myDispensingList[i];
                         _ActualFormula.NowDispensing.Clear();
-                        for (int j = 0; j < myS2[i].Count; j++)
+                        for (int j = 0; j < myDispensingList[i].Count; j++)
                         {
-                            _ActualFormula.NowDispensing.Add(myS2[i][j].OriginaFormulaIndex);
+                            _ActualFormula.NowDispensing.Add(myDispensingList[i][j].OriginaFormulaIndex);
                         }
-                        myResult2 = this._Drv.StartDispense();
-                        bInterrupted = myResult2.eResult != E_MessageResult.Ok;
+                        myCmdResult = this._Drv.StartDispense();
+                        bInterrupted = myCmdResult.eResult != E_MessageResult.Ok;
                         if (!bInterrupted)
                         {
                             bInterrupted = !WaitForStandBy();
@@ -2522,7 +2522,7 @@ namespace JalmeZa
                 }
                 if (bInterrupted)
                 {
-                    switch (myResult2.eResult)
+                    switch (myCmdResult.eResult)
                     {
                         case E_MessageResult.Ok:
                             if (_AbortSent)
@@ -2736,25 +2736,25 @@ namespace JalmeZa
                                 pFormula[pIndex].ColorantCode, pFormula[pIndex].ReqMl, pFormula[pIndex].ReqG);
                             for (int i = 0; i < myDispensedQuantity.Count && !bRetValue; i++)
                             {
-                                bool bCanisterNeedRefill = false;
+                                bool bCanistersAvailable = false;
                                 CombinedDispenseData myDispenseData = myDrv.CombinedOk[myDispensedQuantity[i]];
                                 if (myDispenseData.FormulaComp.IsMultiCanister)
                                 {
-                                    bCanisterNeedRefill = true;
-                                    for (int m = 0; m < myDispenseData.FormulaComp.CanisterList.Count && bCanisterNeedRefill != false; m++)
+                                    bCanistersAvailable = true;
+                                    for (int m = 0; m < myDispenseData.FormulaComp.CanisterList.Count && bCanistersAvailable; m++)
                                     {
-                                        bCanisterNeedRefill = false;
-                                        for (int j = 0; j < pAvailableCanisters.Count && !bCanisterNeedRefill; j++)
+                                        bCanistersAvailable = false;
+                                        for (int j = 0; j < pAvailableCanisters.Count && !bCanistersAvailable; j++)
                                         {
                                             if (myDispenseData.FormulaComp.CanisterList[m].Circuit == pDrv.Canisters[pAvailableCanisters[j]].Circuit &&
                                                 pDrv.Canisters[pAvailableCanisters[j]].LocalData.CanDispense(myDispenseData.FormulaComp.CanisterList[m].DispMl))
                                             {
-                                                bCanisterNeedRefill = true;
+                                                bCanistersAvailable = true;
                                             }
                                         }
                                     }
                                 }
-                                if (bCanisterNeedRefill)
+                                if (bCanistersAvailable)
                                 {
                                     pFavoriteCircuit = myDispenseData.FormulaComp.Circuit;
                                     //NormalDispense so change Formula;

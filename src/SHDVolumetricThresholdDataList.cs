@@ -153,10 +153,10 @@ namespace JalmeZa
         {
             get
             {
-                int i1 = GetIndexFromML(this._FastCalibrationML);
-                if (i1 >= 0)
+                int index = GetIndexFromML(this._FastCalibrationML);
+                if (index >= 0)
                 {
-                    return this[i1];
+                    return this[index];
                 }
 
                 return new SHDVolumetricThresholdData();
@@ -199,22 +199,22 @@ namespace JalmeZa
             try
             {
                 // Walks backwards so RemoveAt does not shift the items still to be visited.
-                for (int i1 = this.Count - 1; i1 >= 0; i1--)
+                for (int i = this.Count - 1; i >= 0; i--)
                 {
                     //Verifica validità fattore di correzione
-                    if (this[i1].Factor <= 0)
+                    if (this[i].Factor <= 0)
                     {
                         // A zero or negative factor would scale every dispensed amount to nothing
                         // or a negative value, so it is reset to the neutral factor 1.
-                        this[i1].Factor = 1;
+                        this[i].Factor = 1;
                     }
 
                     //Rimuove le soglie con quantità di ML pari a 0
-                    if (this[i1].ML <= 0)
+                    if (this[i].ML <= 0)
                     {
                         // The factor fix above runs first, but the item is then discarded anyway
                         // when its quantity is not positive.
-                        this.RemoveAt(i1);
+                        this.RemoveAt(i);
                     }
                 }
                 //Se non è presente nessun elemento, inserisce
